@@ -109,7 +109,7 @@ internal sealed partial class MainForm : Form
         MinimumSize = new Size(900, 600);
         BackColor = Color.Black;
         StartPosition = FormStartPosition.CenterScreen;
-        Icon = Icon.ExtractAssociatedIcon(Environment.ProcessPath!);
+        Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath);
 
         // A barra de atualização fica escondida até o servidor anunciar uma versão nova do
         // CallDosCria — aí aparece no topo da janela e o clique baixa e roda o instalador.
@@ -270,15 +270,15 @@ internal sealed partial class MainForm : Form
             res.EnsureSuccessStatusCode();
 
             var total = res.Content.Headers.ContentLength ?? 0;
-            await using var src = await res.Content.ReadAsStreamAsync();
-            await using (var dst = File.Create(target))
+            using var src = await res.Content.ReadAsStreamAsync();
+            using (var dst = File.Create(target))
             {
                 var buffer = new byte[80 * 1024];
                 long feito = 0;
                 int lido;
-                while ((lido = await src.ReadAsync(buffer)) > 0)
+                while ((lido = await src.ReadAsync(buffer, 0, buffer.Length)) > 0)
                 {
-                    await dst.WriteAsync(buffer.AsMemory(0, lido));
+                    await dst.WriteAsync(buffer, 0, lido);
                     feito += lido;
                     if (total > 0) _updateText.Text = $"Baixando atualização... {feito * 100 / total}%";
                 }
@@ -286,7 +286,7 @@ internal sealed partial class MainForm : Form
 
             _updateText.Text = "Instalando atualização...";
 
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(target, $"--atualizar {Environment.ProcessId}")
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(target, $"--atualizar {System.Diagnostics.Process.GetCurrentProcess().Id}")
             {
                 UseShellExecute = false,
             });
@@ -378,7 +378,7 @@ internal sealed partial class MainForm : Form
                 GetWindowThreadProcessId((IntPtr)window, out var pid);
                 if (pid == 0)
                     throw new InvalidOperationException("janela não encontrada");
-                if (pid == (uint)Environment.ProcessId || pid == (uint)browserPid)
+                if (pid == (uint)System.Diagnostics.Process.GetCurrentProcess().Id || pid == (uint)browserPid)
                     throw new InvalidOperationException("a janela do CallDosCria não leva áudio (seria a própria call)");
                 criar = () => ProcessLoopback.StartIncluding((int)pid);
             }
@@ -399,6 +399,25 @@ internal sealed partial class MainForm : Form
         {
             Post(JsonSerializer.Serialize(new { type = "tela-audio-erro", mensagem = ex.Message }));
         }
+    }
+
+    // Chega na thread da captura: junta com o que sobrou, manda pro front cada pedaço inteiro de
+    // 20 ms (na thread da janela) e guarda o resto pra próxima leva.
+    private void OnPcm(byte[] pcm)
+    {
+        var pedacos = new List<string>();
+        lock (_pending)
+        {
+            _pending.Write(pcm, 0, pcm.Length);
+            var tudo = _pending.ToArray();
+            int feito = 0;
+            for (; feito + ChunkBytes <= tudo.Length; feito += ChunkBytes)
+                pedacos.Add(Convert.ToBase64String(tudo, feito, ChunkBytes));
+            _pending.SetLength(0);
+            _pending.Write(tudo, feito, tudo.Length - feito);
+        }
+        if (pedacos.Count > 0)
+            BeginInvoke(new Action(() => pedacos.ForEach(p => Post("{\"type\":\"tela-audio-pcm\",\"pcm\":\"" + p + "\"}"))));
     }
 
     // O browser abre uma barra própria ("está compartilhando" / "is sharing") enquanto a tela
