@@ -43,7 +43,7 @@ uint32_t GetWindowThreadProcessId(Window w, uint32_t *pid) {
     long n = 0;
     *pid = 0;
     if (w && x() && XResQueryClientIds(janelas, 1, &pedido, &n, &ids) == Success) {
-        for (long i = 0; i < n; i++) if (XResGetClientPid(&ids[i]) > 0) *pid = XResGetClientPid(&ids[i]);
+        for (long i = 0; i < n; i++) { pid_t dono = XResGetClientPid(&ids[i]); if (dono > 0) *pid = dono; }
         XResClientIdsDestroy(n, ids);
     }
     return *pid;
