@@ -31,6 +31,7 @@ internal sealed partial class MainForm : Form
     private readonly WinFormsWebView2 _web = new() { Dock = DockStyle.Fill, DefaultBackgroundColor = Color.Black };
     private readonly MemoryStream _pending = new();
     private ProcessLoopback? _loopback;
+    private int _paradas; // cada StopAudio conta uma: captura pedida antes dela não vale mais
     private readonly Panel _updateBar;
     private readonly Label _updateText;
     private readonly Button _updateButton;
@@ -365,6 +366,7 @@ internal sealed partial class MainForm : Form
     private async Task StartAudioAsync(string? mode, long window)
     {
         StopAudio(); // uma captura por vez: compartilhar de novo substitui a anterior
+        var paradas = _paradas;
 
         try
         {
@@ -389,6 +391,7 @@ internal sealed partial class MainForm : Form
             }
 
             var loopback = await Task.Run(criar);
+            if (paradas != _paradas) { loopback.Dispose(); return; } // parou (ou navegou/começou outra) enquanto criava
 
             loopback.Data += OnPcm;
             _loopback = loopback;
@@ -523,6 +526,7 @@ internal sealed partial class MainForm : Form
 
     private void StopAudio()
     {
+        _paradas++;
         var loopback = _loopback;
         _loopback = null;
         loopback?.Dispose();
