@@ -143,7 +143,7 @@ internal sealed partial class MainForm : Form
         Load += async (_, _) =>
         {
             await InitAsync();
-            await CheckUpdateAsync(automatico: true);
+            if (!IsDisposed) await CheckUpdateAsync(automatico: true); // sem o runtime o InitAsync já fechou a janela
         };
         FormClosing += (_, _) =>
         {
