@@ -489,11 +489,7 @@ internal sealed partial class MainForm : Form
             };
 
             if (exact == _pttVk || normalizado == _pttVk)
-            {
-                var msg = wParam.ToInt32();
-                bool down = msg is WM_KEYDOWN or WM_SYSKEYDOWN;
-                PttState(down);
-            }
+                PttState(wParam.ToInt32() is WM_KEYDOWN or WM_SYSKEYDOWN);
         }
         return CallNextHookEx(IntPtr.Zero, code, wParam, lParam);
     }
